@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Time;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class ExchangeCalendarDayViewLoader : IDayViewLoader
+    {
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
+        private readonly Office365Credentials _credentials;
+        private readonly Office365CalendarService _calendarService;
+        private readonly IPE _ipe;
+        private readonly GlobalAppSettings _globalAppSettings;
+
+        public ExchangeCalendarDayViewLoader(
+            ITimelineEntityFactory timelineEntityFactory,
+            Office365Credentials credentials,
+            Office365CalendarService office365CalenderService,
+            IPE iIpe,
+            GlobalAppSettings globalAppSettings)
+        {
+            _timelineEntityFactory = timelineEntityFactory;
+            _credentials = credentials;
+            _calendarService = office365CalenderService;
+            _ipe = iIpe;
+            _globalAppSettings = globalAppSettings;
+        }
+
+        public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+        {
+            ThreadHelper.QueueUserWorkItem(() =>
+            {
+                try
+                {
+                    foreach (var timeline in timelinesWithTimestamps.Keys)
+                    {
+                        Func<Group> newGroup = () => _timelineEntityFactory.Create<Group>(timeline);
+                        Func<Activity> newActivity = () => _timelineEntityFactory.Create<Activity>(timeline);
+
+                        var activities = _calendarService.GetEvents(fromLocalTime, toLocalTime).ToArray();
+
+                        onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => new DayViewLoadResult(activities, new Folder[0], null)), null);
+                        return;
+                    }
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult) null), null);
+                }
+                catch (Exception ex)
+                {
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult) null), ex);
+                }
+            });
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using Oblatix.CyveTor.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard;
+
+public partial class AddGoogleCalendarTimelineView : ViewControl
+{
+    public AddGoogleCalendarTimelineView()
+    {
+        this.InitializeComponent();
+    }
+}

@@ -1,0 +1,64 @@
+using Finkit.ManicTime.Common.Win32.COM;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+
+namespace Plugins.AutoCAD
+{
+	[DocumentRetreiverAttribute(DocumentCacheOption = DocumentCacheOption.PerApplicationHandle)]
+	public class AutoCADRetriever : DocumentRetreiverBase
+	{
+		protected override bool CheckForProcess(ApplicationInfo application)
+		{
+			return string.Equals(application.ProcessName, "acad", StringComparison.Ordinal);
+		}
+
+		private readonly Dictionary<string, DocumentInfo> documentsByHandle = new Dictionary<string, DocumentInfo>();
+
+		private DocumentInfo RetreiveAutoCADDocumentInfo()
+		{
+			DocumentInfo result = null;
+			dynamic? autocadApplication = null;
+
+			try
+			{
+				////
+				// Get AutoCAD Running Instance
+				////
+				autocadApplication = MarshalEx.GetActiveObject("AutoCAD.Application");
+
+				dynamic activeDocument = ReflectionDynamicWrapperExtension.AsReflectionDynamic(autocadApplication).ActiveDocument;
+				dynamic documentPath = ReflectionDynamicWrapperExtension.AsReflectionDynamic(activeDocument).Path;
+
+				////
+				// Check if the active document has a path
+				///
+				if(string.IsNullOrEmpty(documentPath))
+				{
+					return null;
+				}
+
+				var document = new DocumentInfo();
+
+				document.DocumentType = "AutoCAD";
+				
+				document.DocumentGroupName = Path.GetFileName(documentPath);
+				document.DocumentName = documentPath;
+
+				result = document;
+			}
+			finally
+			{
+				if(autocadApplication != null)
+				{
+					Marshal.ReleaseComObject(autocadApplication);
+				}
+			}
+
+			return result;
+		}
+	}
+}

@@ -1,0 +1,87 @@
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Plugins;
+using JumpList;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Plugins.CustomTitle;
+
+[Plugin]
+public class CustomTitlePlugin : IDisposable {
+    private readonly CustomTitleRetreiver? customTitleRetreiver;
+
+    private readonly JumpListRecentFileRetriever jumpListRecentFileRetriever;
+
+    private readonly IDisposable subscription;
+
+    public CustomTitlePlugin(GlobalAppSettings appSettings,
+        JumpListRecentFileRetriever jumpListRecentFileRetriever,
+        CustomTitleRetreiver customTitleRetreiver) {
+        this.jumpListRecentFileRetriever = jumpListRecentFileRetriever;
+        this.customTitleRetreiver = customTitleRetreiver;
+        var snapshot = appSettings.GetSnapshot();
+
+        var titleFilePath = Path.Combine(snapshot.DataDir(), Resource.Y);
+        Changed(titleFilePath, customTitleRetreiver.GetLocalRulesFilePath());
+
+        AppSettingsChanged(snapshot);
+
+        migrateCPFile(this.customTitleRetreiver.GetLocalRulesFilePath());
+
+        subscription = appSettings.SafeSubscribe(AppSettingsChanged);
+    }
+
+    private void AppSettingsChanged(IGlobalAppSettingsSnapshot snapshot) {
+        var enabled = snapshot.Get<bool?>(Resource.H);
+        jumpListRecentFileRetriever.SetIsEnabled(enabled.GetValueOrDefault());
+    }
+
+    private void Changed(string old, string new_) {
+        try {
+            if (!File.Exists(old)) {
+                return;
+            }
+
+            if (File.ReadAllText(old) == Resource.ku) {
+                File.Delete(old);
+            } else if (!File.Exists(new_)) {
+                createParentDir(new_);
+                File.Move(old, new_);
+            } else {
+                if (File.ReadAllText(new_) == Resource.ku) {
+                    File.Delete(new_);
+                    File.Move(old, new_);
+                }
+            }
+        }
+        catch (Exception ex) {
+            ApplicationLog.WriteError(ex);
+        }
+    }
+
+    private void migrateCPFile(string cpFile) {
+        try {
+            if (!File.Exists(cpFile)) {
+                createParentDir(cpFile);
+                File.WriteAllText(cpFile, Resource.ku);
+                ApplicationLog.WriteInfo(Resource.J, cpFile);
+            }
+        }
+        catch (Exception ex) {
+            ApplicationLog.WriteError(ex);
+        }
+    }
+
+    private static void createParentDir(string file) {
+        var parentPath = Path.GetDirectoryName(file);
+        if (parentPath != null && !Directory.Exists(parentPath)) {
+            Directory.CreateDirectory(parentPath);
+        }
+    }
+
+    public void Dispose() {
+        subscription.Dispose();
+        customTitleRetreiver?.Dispose();
+    }
+}

@@ -1,0 +1,13 @@
+using Microsoft.Extensions.DependencyInjection;
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Plugins.AutoDeskInventor;
+
+public class AutoDeskInventorPluginServiceConfigurator : IServiceConfigurator
+{
+    public void ConfigureServices(IServiceCollection services)
+    {
+        services.AddSingleton<IDocumentRetreiver, InventorRetriever>();
+    }
+}
