@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Concurrent;
-using Oblatix.CyveTor.Plugins.Timelines;
+using Finkit.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 

@@ -1,13 +1,13 @@
-using Oblatix.CyveTor.Plugins;
-using Oblatix.CyveTor.Plugins.Timelines;
-using Oblatix.CyveTor.Shared.Plugins;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins;
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
     [Plugin]
     public class OutlookCalendarPlugin
     {
-        private const string NameTranslationKey = "CyveTor.Plugin.OutlookCalendar.Name";
-        public const string SourceTypeName = "CyveTor/OutlookCalendar";
-        public const string TimelineTypeName = "CyveTor/OutlookCalendar";
+        private const string NameTranslationKey = "ManicTime.Plugin.OutlookCalendar.Name";
+        public const string SourceTypeName = "ManicTime/OutlookCalendar";
+        public const string TimelineTypeName = "ManicTime/OutlookCalendar";
     }
 }

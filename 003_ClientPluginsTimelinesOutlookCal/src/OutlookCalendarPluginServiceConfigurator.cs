@@ -1,4 +1,4 @@
-using CyveTor;
+using ManicTime;
 
 using Microsoft.Extensions.DependencyInjection;
 

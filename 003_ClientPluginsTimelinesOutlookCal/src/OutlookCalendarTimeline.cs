@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Oblatix.CyveTor.Plugins.Timelines;
+using Finkit.ManicTime.Plugins.Timelines;
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
     public class OutlookCalendarTimeline : Timeline

@@ -1,0 +1,165 @@
+// Stand-in for the host program's shared helpers, logging and settings that the parts call.
+using System.Collections.Concurrent;
+using System.IO;
+using Newtonsoft.Json.Linq;
+
+namespace Finkit.ManicTime.Shared.Logging
+{
+	/// <summary>Writes the log to standard error.</summary>
+	public static class ApplicationLog
+	{
+		public static void WriteInfo(string message, params object[] args) =>
+			Console.Error.WriteLine("info: " + (args.Length == 0 ? message : string.Format(message, args)));
+
+		public static void WriteError(string message) => Console.Error.WriteLine("error: " + message);
+
+		public static void WriteError(Exception ex) => Console.Error.WriteLine("error: " + ex.Message);
+
+		public static void WriteError(string message, Exception ex) => Console.Error.WriteLine("error: " + message + " " + ex.Message);
+
+		public static void WriteDebug(Exception ex)
+		{
+		}
+	}
+}
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+	public static class StringExtensions
+	{
+		public static bool IsAnyOfIgnoringCase(this string value, params string[] values) =>
+			values.Any(v => string.Equals(value, v, StringComparison.OrdinalIgnoreCase));
+	}
+
+	public static class UriParserHelper
+	{
+		public static Uri? TryParse(string value) =>
+			Uri.TryCreate(value, UriKind.Absolute, out var uri) ? uri : null;
+	}
+
+	public static class ThreadHelper
+	{
+		public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ => action());
+	}
+
+	public static class IOHelper
+	{
+		public static void PerformIOActionWithRetry(Action action)
+		{
+			for (var attempt = 1; ; attempt++)
+			{
+				try
+				{
+					action();
+					return;
+				}
+				catch (IOException) when (attempt < 5)
+				{
+					Thread.Sleep(100);
+				}
+			}
+		}
+	}
+
+	/// <summary>A cache whose entries are forgotten expireAfter after they were set.</summary>
+	public class LruCache<TKey, TValue>
+	{
+		private readonly ConcurrentDictionary<TKey, (TValue Value, DateTime SetAt)> entries = new();
+		private readonly int? capacity;
+		private readonly TimeSpan? expireAfter;
+
+		public LruCache(int? capacity, TimeSpan? expireAfter)
+		{
+			this.capacity = capacity;
+			this.expireAfter = expireAfter;
+		}
+
+		public TValue this[TKey key]
+		{
+			set
+			{
+				entries[key] = (value, DateTime.UtcNow);
+				if (capacity is { } max && entries.Count > max)
+					entries.TryRemove(entries.MinBy(e => e.Value.SetAt).Key, out _);
+			}
+		}
+
+		public TValue GetValueOrDefault(TKey key)
+		{
+			if (key == null || !entries.TryGetValue(key, out var entry))
+				return default;
+			if (expireAfter is { } expire && DateTime.UtcNow - entry.SetAt > expire)
+			{
+				entries.TryRemove(key, out _);
+				return default;
+			}
+			return entry.Value;
+		}
+	}
+}
+
+namespace Finkit.ManicTime.Shared.AppSettings
+{
+	public interface IGlobalAppSettingsSnapshot
+	{
+		T Get<T>(string key);
+
+		string DataDir();
+
+		Finkit.ManicTime.Shared.DayStartShifting.DayStartShift GetDayStartShift(bool ignoreSnapshotErrors = false);
+	}
+
+	/// <summary>The host's settings: a data folder and the values that the host sets.</summary>
+	public class GlobalAppSettings
+	{
+		/// <summary>The setting that holds the day start shift, as "hh:mm".</summary>
+		public const string DayStartShiftKey = "DayStartShift";
+
+		private readonly string dataDir;
+		private readonly Dictionary<string, JToken> values;
+		private readonly List<Action<IGlobalAppSettingsSnapshot>> subscribers = new();
+
+		public GlobalAppSettings(string dataDir, IDictionary<string, JToken> values)
+		{
+			this.dataDir = dataDir;
+			this.values = new Dictionary<string, JToken>(values);
+		}
+
+		public IGlobalAppSettingsSnapshot GetSnapshot(object? context = null, bool ignoreErrors = false)
+		{
+			lock (values)
+				return new Snapshot(dataDir, new Dictionary<string, JToken>(values));
+		}
+
+		/// <summary>Sets one value and tells every subscriber.</summary>
+		public void Set(string key, object value)
+		{
+			lock (values)
+				values[key] = JToken.FromObject(value);
+			var snapshot = GetSnapshot();
+			foreach (var subscriber in subscribers.ToArray())
+				subscriber(snapshot);
+		}
+
+		public IDisposable SafeSubscribe(Action<IGlobalAppSettingsSnapshot> onChanged)
+		{
+			subscribers.Add(onChanged);
+			return new Subscription(() => subscribers.Remove(onChanged));
+		}
+
+		private sealed class Subscription(Action dispose) : IDisposable
+		{
+			public void Dispose() => dispose();
+		}
+
+		private sealed class Snapshot(string dataDir, Dictionary<string, JToken> values) : IGlobalAppSettingsSnapshot
+		{
+			public T Get<T>(string key) => values.TryGetValue(key, out var value) ? value.ToObject<T>() : default;
+
+			public string DataDir() => dataDir;
+
+			public Finkit.ManicTime.Shared.DayStartShifting.DayStartShift GetDayStartShift(bool ignoreSnapshotErrors = false) =>
+				new(Get<TimeSpan?>(DayStartShiftKey) ?? TimeSpan.Zero);
+		}
+	}
+}
