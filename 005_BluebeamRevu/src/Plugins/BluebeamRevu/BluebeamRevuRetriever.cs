@@ -131,10 +131,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
             return null;
         }
 
-        return m.Groups.Cast<Group>()
-            .Skip(1) // skip group[0]
-            .Select(g => g.ToString().Trim())
-            .FirstOrDefault();
+        return m.Groups["title"].ToString().Trim();
     }
 
     /// <summary>
