@@ -56,7 +56,7 @@ static void Print(object part, Func<object?> ask)
 	}
 	catch (Exception ex)
 	{
-		Console.WriteLine($"{part.GetType().Name} threw {ex.GetType().Name}: {ex.Message}");
+		Console.WriteLine($"{part.GetType().Name} threw {ex.GetType().Name}: {ex.Message.Split('\n')[0]}");
 	}
 }
 

@@ -18,6 +18,11 @@ namespace Plugins.AutoCAD
 
 		private readonly Dictionary<string, DocumentInfo> documentsByHandle = new Dictionary<string, DocumentInfo>();
 
+		protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+		{
+			return RetreiveAutoCADDocumentInfo();
+		}
+
 		private DocumentInfo RetreiveAutoCADDocumentInfo()
 		{
 			DocumentInfo result = null;
