@@ -3,6 +3,7 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins;
 using JumpList;
+using Plugins.CustomTitle.Properties;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
 namespace Plugins.CustomTitle;
@@ -22,7 +23,7 @@ public class CustomTitlePlugin : IDisposable {
         this.customTitleRetreiver = customTitleRetreiver;
         var snapshot = appSettings.GetSnapshot();
 
-        var titleFilePath = Path.Combine(snapshot.DataDir(), Resource.Y);
+        var titleFilePath = Path.Combine(snapshot.DataDir(), Resources.Y);
         Changed(titleFilePath, customTitleRetreiver.GetLocalRulesFilePath());
 
         AppSettingsChanged(snapshot);
@@ -33,7 +34,7 @@ public class CustomTitlePlugin : IDisposable {
     }
 
     private void AppSettingsChanged(IGlobalAppSettingsSnapshot snapshot) {
-        var enabled = snapshot.Get<bool?>(Resource.H);
+        var enabled = snapshot.Get<bool?>(Resources.H);
         jumpListRecentFileRetriever.SetIsEnabled(enabled.GetValueOrDefault());
     }
 
@@ -43,13 +44,13 @@ public class CustomTitlePlugin : IDisposable {
                 return;
             }
 
-            if (File.ReadAllText(old) == Resource.ku) {
+            if (File.ReadAllText(old) == Resources.ku) {
                 File.Delete(old);
             } else if (!File.Exists(new_)) {
                 createParentDir(new_);
                 File.Move(old, new_);
             } else {
-                if (File.ReadAllText(new_) == Resource.ku) {
+                if (File.ReadAllText(new_) == Resources.ku) {
                     File.Delete(new_);
                     File.Move(old, new_);
                 }
@@ -64,8 +65,8 @@ public class CustomTitlePlugin : IDisposable {
         try {
             if (!File.Exists(cpFile)) {
                 createParentDir(cpFile);
-                File.WriteAllText(cpFile, Resource.ku);
-                ApplicationLog.WriteInfo(Resource.J, cpFile);
+                File.WriteAllText(cpFile, Resources.ku);
+                ApplicationLog.WriteInfo(Resources.J, cpFile);
             }
         }
         catch (Exception ex) {
