@@ -70,6 +70,6 @@ static void PrintActivities(Func<Finkit.ManicTime.Plugins.Activities.Activity[]>
 	catch (Exception ex)
 	{
 		var error = ex is AggregateException { InnerException: { } inner } ? inner : ex;
-		Console.WriteLine($"  error: {error.Message}");
+		Console.WriteLine($"  error: {error.Message.Split('\n')[0]}");
 	}
 }

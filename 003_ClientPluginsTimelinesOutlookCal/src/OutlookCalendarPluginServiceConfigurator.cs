@@ -1,4 +1,5 @@
 using ManicTime;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
 using Microsoft.Extensions.DependencyInjection;
 
@@ -8,6 +9,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 	{
 		public void ConfigureServices(IServiceCollection services)
 		{
+			services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
 			services.AddSingleton<OutlookCalendarDayViewLoader>();
 			services.AddSingleton<OutlookCalendarActivityFetcher>();
 		}

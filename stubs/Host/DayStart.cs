@@ -29,3 +29,12 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
 		public static DateTime GetShiftedTime(this DateTime time, TimeSpan dayStartShift) => time - dayStartShift;
 	}
 }
+
+namespace Finkit.ManicTime.Shared.DayStartShifting
+{
+	public static class DateTimeHelper
+	{
+		/// <summary>The calendar date of an unshifted time.</summary>
+		public static DateTime FromUnshiftedDateTime(this DateTime time) => time.Date;
+	}
+}

@@ -1,4 +1,5 @@
 // Stand-in for the host program's own services that the parts ask the container for.
+using Finkit.ManicTime.Common;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Host
@@ -7,6 +8,7 @@ namespace Host
 	{
 		public static void Add(IServiceCollection services)
 		{
+			services.AddSingleton<ITranslator, Translator>();
 		}
 	}
 }

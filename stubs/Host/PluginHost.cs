@@ -1,6 +1,7 @@
 // Stand-in for the host program's part loading: it does the host's part and no more.
 using System.IO;
 using System.Reflection;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
@@ -41,12 +42,12 @@ namespace Host
 				Path.GetDirectoryName(part.Location),
 				Path.Combine(dataDir, part.GetName().Name)));
 			foreach (var (part, context) in contexts)
-				foreach (var type in part.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+				foreach (var type in LoadableTypes(part).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
 					((IServiceConfigurator)Construct(type, context, null)).ConfigureServices(services);
 
 			provider = services.BuildServiceProvider();
 			foreach (var (part, context) in contexts)
-				foreach (var type in part.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+				foreach (var type in LoadableTypes(part).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
 					Plugins.Add(Construct(type, context, provider));
 		}
 
@@ -100,6 +101,19 @@ namespace Host
 			foreach (var plugin in Plugins.OfType<IDisposable>())
 				plugin.Dispose();
 			provider.Dispose();
+		}
+
+		/// <summary>A part's types; WPF views don't load where WPF doesn't run.</summary>
+		private static IEnumerable<Type> LoadableTypes(Assembly part)
+		{
+			try
+			{
+				return part.GetTypes();
+			}
+			catch (ReflectionTypeLoadException ex)
+			{
+				return ex.Types.Where(type => type != null)!;
+			}
 		}
 
 		/// <summary>Calls the one public constructor: a PluginContext, services, and a factory for each Func&lt;T&gt;.</summary>

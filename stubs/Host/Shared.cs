@@ -13,9 +13,11 @@ namespace Finkit.ManicTime.Shared.Logging
 
 		public static void WriteError(string message) => Console.Error.WriteLine("error: " + message);
 
-		public static void WriteError(Exception ex) => Console.Error.WriteLine("error: " + ex.Message);
+		public static void WriteError(Exception ex) => Console.Error.WriteLine("error: " + FirstLine(ex));
 
-		public static void WriteError(string message, Exception ex) => Console.Error.WriteLine("error: " + message + " " + ex.Message);
+		public static void WriteError(string message, Exception ex) => Console.Error.WriteLine("error: " + message + " " + FirstLine(ex));
+
+		private static string FirstLine(Exception ex) => ex.GetType().Name + ": " + ex.Message.Split('\n')[0];
 
 		public static void WriteDebug(Exception ex)
 		{
@@ -161,5 +163,57 @@ namespace Finkit.ManicTime.Shared.AppSettings
 			public Finkit.ManicTime.Shared.DayStartShifting.DayStartShift GetDayStartShift(bool ignoreSnapshotErrors = false) =>
 				new(Get<TimeSpan?>(DayStartShiftKey) ?? TimeSpan.Zero);
 		}
+	}
+}
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+	public static class ColorHelper
+	{
+		/// <summary>A colour as 0xRRGGBB.</summary>
+		public static int RgbValuesToColor(byte red, byte green, byte blue) => (red << 16) | (green << 8) | blue;
+
+		/// <summary>"#RRGGBB" or "#AARRGGBB" as an ARGB value.</summary>
+		public static int ToArgb(string color)
+		{
+			var value = Convert.ToUInt32(color.TrimStart('#'), 16);
+			return (int)(color.TrimStart('#').Length <= 6 ? value | 0xFF000000 : value);
+		}
+	}
+
+	public static class RandomColorGenerator
+	{
+		/// <summary>A colour chosen by the text, the same for the same text.</summary>
+		public static int GetRandomColor(string text)
+		{
+			var hash = text.Aggregate(17, (h, c) => unchecked(h * 31 + c));
+			return ColorHelper.RgbValuesToColor((byte)(hash >> 16), (byte)(hash >> 8), (byte)hash);
+		}
+	}
+
+	public static class SharedDateTimeHelper
+	{
+		public static string FormatIso8601(DateTimeOffset time) => time.ToString("o");
+	}
+}
+
+namespace Finkit.ManicTime.Shared.Reporting.ActivityReport
+{
+	public static class PluginDescriptionExtensions
+	{
+		public static string GetPluginTooltipDescription(this string displayName, string description) =>
+			string.IsNullOrEmpty(description) || description == displayName ? displayName : displayName + Environment.NewLine + description;
+
+		public static string GetPluginDetailsDescription(this string displayName, string description) =>
+			GetPluginTooltipDescription(displayName, description);
+	}
+}
+
+namespace Finkit.ManicTime.Shared.Time
+{
+	/// <summary>A day, as its DateOnly.DayNumber.</summary>
+	public readonly struct LocalDateTime(int date)
+	{
+		public DateTime ToDateTime() => DateOnly.FromDayNumber(date).ToDateTime(TimeOnly.MinValue);
 	}
 }

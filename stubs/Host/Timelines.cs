@@ -1,4 +1,5 @@
 // Stand-in for the host program's timeline types and registries that the parts call.
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Folders;
@@ -73,9 +74,9 @@ namespace Finkit.ManicTime.Plugins.Timelines
 		}
 	}
 
-	public interface ITimelineFactory
+	public static class TimelinePluginConstants
 	{
-		Timeline Create(string typeName, string genericTypeName);
+		public const int DefaultUpdateIntervalSeconds = 15 * 60;
 	}
 
 	public interface ITimelineTypeRegistry
@@ -195,6 +196,14 @@ namespace Finkit.ManicTime.Plugins.Activities
 		public DateTime EndTime { get; set; }
 		public bool IsActive { get; set; } = true;
 		public Group Group { get; set; }
+	}
+}
+
+namespace Finkit.ManicTime.Client.ActivityTimelines
+{
+	/// <summary>An activity of a timeline whose activities each belong to one group.</summary>
+	public class SingleGroupActivity : Activity
+	{
 	}
 }
 

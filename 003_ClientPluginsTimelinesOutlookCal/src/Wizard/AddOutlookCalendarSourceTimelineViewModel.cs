@@ -188,10 +188,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 if (State.EditedTimeline == null)
                 {
                     outlookTimeline = (OutlookCalendarTimeline)timelineFactory.Create(
-                        OutlookCalendarTimelineConstants.SimpleTypeName,
-                        OutlookCalendarTimelineConstants.SimpleTypeName);
+                        OutlookCalendarPlugin.TimelineTypeName,
+                        OutlookCalendarPlugin.TimelineTypeName);
 
-                    outlookTimeline.SourceTypeName = OutlookCalendarTimelineConstants.SimpleTypeName;
+                    outlookTimeline.SourceTypeName = OutlookCalendarPlugin.TimelineTypeName;
                 }
                 else
                 {
