@@ -31,7 +31,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 		public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
 		{
 			DayStartShift dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift(ignoreSnapshotErrors: true);
-			for (int i = startDate; i < endDate; i++)
+			for (int i = startDate; i <= endDate; i++)
 			{
 				Func<Group> createGroup = () => _timelineEntityFactory.Create<Group>(timeline);
 				Func<Activity> createActivity = () => _timelineEntityFactory.Create<Activity>(timeline);
@@ -39,8 +39,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 				foreach (var e in _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey,
 					     createGroup, createActivity,
 					     ((GoogleCalendarTimeline)timeline).CalendarsToShow,
-					     startDateTime: WindowsDayStartShiftHelper.AsStartDateTime(i, dayStartShift),
-					     endDateTime: WindowsDayStartShiftHelper.AsStartDateTime(i + 1, dayStartShift)).OrderByDescending(a => a.EndTime))
+					     from: WindowsDayStartShiftHelper.AsStartDateTime(i, dayStartShift),
+					     to: WindowsDayStartShiftHelper.AsStartDateTime(i + 1, dayStartShift)).OrderByDescending(a => a.EndTime))
 				{
 					yield return e;
 				}

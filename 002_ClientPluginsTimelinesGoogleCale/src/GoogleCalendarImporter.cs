@@ -34,9 +34,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 .SelectMany(g =>
                 {
                     var group = createGroup();
-                    group.DisplayKey = group.DisplayName;
                     group.SourceId = g.Id;
                     group.DisplayName = g.Title;
+                    group.DisplayKey = group.DisplayName;
                     var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
                     group.Color = g.Color;
 

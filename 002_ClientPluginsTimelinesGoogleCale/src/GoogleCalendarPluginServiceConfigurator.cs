@@ -1,5 +1,6 @@
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
@@ -16,6 +17,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public void ConfigureServices(IServiceCollection services)
         {
              services.AddSingleton(new GoogleCalendarService(pluginContext.ContentDir));
+            services.AddTransient<AddGoogleCalendarTimelineViewModel>();
             services.AddSingleton<GoogleCalendarImporter>();
             services.AddSingleton<GoogleCalendarDayViewLoader>();
             services.AddSingleton<GoogleCalendarActivityFetcher>();

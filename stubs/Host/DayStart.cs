@@ -11,11 +11,6 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
 		public static implicit operator TimeSpan(DayStartShift dayStartShift) => dayStartShift.Shift;
 	}
 
-	public static class WindowsDayStartShiftHelper
-	{
-		public static DateTime AsStartDateTime(int date, DayStartShift dayStartShift) => date.AsStartDateTime(dayStartShift);
-	}
-
 	public static class DayStartShiftExtensions
 	{
 		/// <summary>The moment the day starts.</summary>
@@ -36,5 +31,16 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
 	{
 		/// <summary>The calendar date of an unshifted time.</summary>
 		public static DateTime FromUnshiftedDateTime(this DateTime time) => time.Date;
+	}
+}
+
+namespace Finkit.ManicTime.Shared.DataStorage
+{
+	using Finkit.ManicTime.Shared.DayStartShifting;
+
+	/// <summary>Day numbers as the host stores them, turned into the moments their days start.</summary>
+	public static class WindowsDayStartShiftHelper
+	{
+		public static DateTime AsStartDateTime(int date, DayStartShift dayStartShift) => date.AsStartDateTime(dayStartShift);
 	}
 }

@@ -212,10 +212,10 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 		{
 			if (serviceUserCredential == null)
 				return false;
-			googleCalendarTimeline = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarTimeline.TimelineType,
+			googleCalendarTimeline = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName,
 				"Language:Common:Timelines:CloudTypeName");
 			googleCalendarTimeline.TimelineKey = timelineKey;
-			googleCalendarTimeline.SourceTypeName = GoogleCalendarTimeline.TimelineType;
+			googleCalendarTimeline.SourceTypeName = GoogleCalendarPlugin.TimelineTypeName;
 			googleCalendarTimeline.SourceAddress = "";
 		}
 		else
