@@ -1,7 +1,8 @@
 // The example host: does the host's part for every part and prints what the parts answer.
 //   Example DATA_DIR                                  window lines on standard input:
 //                                                     process name, title, process id, major version (tab-separated)
-//   Example DATA_DIR TYPE PROPERTIES.json FROM [TO]   a timeline's day views and activities, days as yyyy-MM-dd
+//   Example DATA_DIR TYPE PROPERTIES.json FROM [TO]   a timeline's day views and activities, days as yyyy-MM-dd;
+//                                                     a TO before FROM loads that range as one
 // DATA_DIR/settings.json, if present, holds the host's settings.
 using System.Reflection;
 using Host;
@@ -44,6 +45,11 @@ for (var day = from; day <= to; day = day.AddDays(1))
 {
 	Console.WriteLine($"day view {day:yyyy-MM-dd}");
 	PrintActivities(() => host.LoadDay(timeline, day));
+}
+if (to < from)
+{
+	Console.WriteLine($"day view {from:yyyy-MM-dd}..{to:yyyy-MM-dd}");
+	PrintActivities(() => host.LoadDay(timeline, from, to));
 }
 Console.WriteLine($"activities {from:yyyy-MM-dd}..{to:yyyy-MM-dd}");
 PrintActivities(() => host.Fetch(timeline, from, to));

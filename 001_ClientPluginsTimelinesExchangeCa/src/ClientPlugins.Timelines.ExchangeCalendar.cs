@@ -74,6 +74,9 @@ public static class ExchangeCalendarImporter
             if (calendarItem.IsAllDayEvent &&
                 from.GetShiftedTime(dayStartShift) != calendarItem.Start.ToLocalTime())
                 continue;
+            if (!calendarItem.IsAllDayEvent &&
+                (calendarItem.End.ToLocalTime() <= from || calendarItem.Start.ToLocalTime() >= to))
+                continue;
 
             var activity = getNewActivity();
             activity.SourceId = calendarItem.ItemId.Id;

@@ -44,7 +44,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Func<Group> newGroup = () => _timelineEntityFactory.Create<Group>(timeline);
             Func<Activity> newActivity = () => _timelineEntityFactory.Create<Activity>(timeline);
 
-            foreach (var activity in _calendarService.GetEvents(from.ToDateTime(), to.ToDateTime()).OrderBy(a => a.EndTime))
+            var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+            if (exchangeTimeline.AccessToken != null)
+                _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+
+            var activities = ExchangeCalendarImporter.GetEvents(exchangeTimeline, newGroup, newActivity,
+                from.ToDateTime(), to.ToDateTime(), _calendarService, _ipe.Decrypt,
+                _globalAppSettings.GetSnapshot().GetDayStartShift());
+
+            foreach (var activity in activities.OrderBy(a => a.EndTime))
             {
                 yield return activity;
             }

@@ -47,7 +47,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         Func<Group> newGroup = () => _timelineEntityFactory.Create<Group>(timeline);
                         Func<Activity> newActivity = () => _timelineEntityFactory.Create<Activity>(timeline);
 
-                        var activities = _calendarService.GetEvents(fromLocalTime, toLocalTime).ToArray();
+                        var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+                        if (exchangeTimeline.AccessToken != null)
+                            _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+
+                        var activities = ExchangeCalendarImporter.GetEvents(exchangeTimeline, newGroup, newActivity,
+                            fromLocalTime, toLocalTime, _calendarService, _ipe.Decrypt,
+                            _globalAppSettings.GetSnapshot().GetDayStartShift());
 
                         onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => new DayViewLoadResult(activities, new Folder[0], null)), null);
                         return;

@@ -43,18 +43,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         private async Task EnsureAccessToken(ExchangeCalendarTimeline timeline)
         {
-            if (_globCredentials.ValidUntil >= DateTimeOffset.UtcNow.AddMinutes(2))
+            if (_globCredentials.ValidUntilUtc >= DateTimeOffset.UtcNow.AddMinutes(2))
             {
                 return;
             }
 
-            if (_globCredentials.SerializedTokenCache == null)
+            if (_globCredentials.serializedTokenCache == null)
             {
                 await _authentication.AuthenticateAsync().ConfigureAwait(continueOnCapturedContext: false);
             }
             else
             {
-                await _authentication.RefreshTokenSilentlyAsync(forceRefresh: false).ConfigureAwait(continueOnCapturedContext: false);
+                await _authentication.RefreshTokenSilentlyAsync(shouldAuthenticate: false).ConfigureAwait(continueOnCapturedContext: false);
             }
 
             if (timeline != null)
@@ -67,9 +67,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private void SaveCredentialsToTimeline(ExchangeCalendarTimeline timeline)
         {
             timeline.AccessToken = _globCredentials.AccessToken;
-            timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntil);
-            timeline.SerializedTokenCache = _globCredentials.SerializedTokenCache.Select(x => (int)x).ToArray();
-            timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
+            timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);
+            timeline.SerializedTokenCache = _globCredentials.serializedTokenCache.Select(x => (int)x).ToArray();
+            timeline.SerializedTokenCacheFormat = _globCredentials.serializedTokenCacheFormat;
             var result = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
             timeline.Timestamp = result.Timestamp;
         }

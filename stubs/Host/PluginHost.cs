@@ -71,17 +71,21 @@ namespace Host
 				if (property.Name == nameof(Timeline.TimelineKey))
 					timeline.TimelineKey = (string)property.Value;
 				else
-					timeline.Properties[property.Name] = property.Value;
+					timeline.Properties[property.Name] = property.Value is JValue value ? value.Value : property.Value;
 			return timeline;
 		}
 
-		/// <summary>Runs the registered day view loader for one day and waits for its result.</summary>
-		public Activity[] LoadDay(Timeline timeline, DateOnly day)
+		/// <summary>
+		/// Runs the registered day view loader from the start of one day to the start of the next, or
+		/// of the day given, and waits for its result.
+		/// </summary>
+		public Activity[] LoadDay(Timeline timeline, DateOnly day, DateOnly? until = null)
 		{
 			TimeSpan shift = Settings.GetSnapshot().GetDayStartShift();
 			var from = day.ToDateTime(TimeOnly.MinValue) + shift;
+			var to = (until ?? day.AddDays(1)).ToDateTime(TimeOnly.MinValue) + shift;
 			var done = new TaskCompletionSource<Activity[]>();
-			Registry.DayViewLoaders[timeline.TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, from.AddDays(1),
+			Registry.DayViewLoaders[timeline.TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, to,
 				(results, error) =>
 				{
 					if (error != null)

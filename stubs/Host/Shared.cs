@@ -217,3 +217,38 @@ namespace Finkit.ManicTime.Shared.Time
 		public DateTime ToDateTime() => DateOnly.FromDayNumber(date).ToDateTime(TimeOnly.MinValue);
 	}
 }
+
+namespace Finkit.ManicTime.Common.Servers.Repositories
+{
+	/// <summary>
+	/// The host's protection of stored secrets. The stand-in keeps them as Base64 of their UTF-8
+	/// text: an encoding, not a protection.
+	/// </summary>
+	public class IPE
+	{
+		public string Encrypt(string value) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value));
+
+		public string Decrypt(string value) => System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(value));
+	}
+}
+
+namespace Finkit.ManicTime.Client.Timelines.Messaging
+{
+	public class SaveTimelineResult
+	{
+		public object Timestamp { get; set; }
+	}
+
+	/// <summary>Saves timelines to the host's store; the stand-in keeps the last saved copy of each.</summary>
+	public class TimelinesMessageClient
+	{
+		public Dictionary<string, Finkit.ManicTime.Plugins.Timelines.Timeline> Saved { get; } = new();
+
+		public Task<SaveTimelineResult> SaveTimeline(Finkit.ManicTime.Plugins.Timelines.Timeline timeline, CancellationToken cancellationToken)
+		{
+			lock (Saved)
+				Saved[timeline.TimelineKey] = timeline;
+			return Task.FromResult(new SaveTimelineResult { Timestamp = DateTime.UtcNow.Ticks });
+		}
+	}
+}

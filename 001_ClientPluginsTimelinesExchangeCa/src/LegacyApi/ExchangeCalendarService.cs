@@ -10,7 +10,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 	{
 		public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
 		{
-			Uri address = new Uri("https://partner.outlook.cn/ews/exchange.asmx");
+			// EWS_ADDRESS, if set, points the service at another EWS address.
+			Uri address = new Uri(Environment.GetEnvironmentVariable("EWS_ADDRESS") ?? "https://partner.outlook.cn/ews/exchange.asmx");
 			BasicHttpBinding binding = new BasicHttpBinding();
 			binding.Security.Mode = BasicHttpSecurityMode.Transport;
 			// Basic authentication sends the user name and password with every request. Transport

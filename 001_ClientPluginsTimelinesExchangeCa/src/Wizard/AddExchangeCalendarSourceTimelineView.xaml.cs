@@ -28,7 +28,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard {
                 return;
             }
             _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/Garbevex Solutions.ExchangeCalendarTimeline;component/wizard/addexchangecalenda" +
+            System.Uri resourceLocater = new System.Uri("/ClientPlugins.Timelines.ExchangeCalendar;component/wizard/addexchangecalenda" +
                     "rsourcetimelineview.xaml", System.UriKind.Relative);
             
             #line 1 "..\..\..\Wizard\AddExchangeCalendarSourceTimelineView.xaml"
