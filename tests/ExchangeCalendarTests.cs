@@ -73,6 +73,8 @@ public class ExchangeCalendarTests(ExchangeFixture fixture) : IClassFixture<Exch
 	[Fact]
 	public void Office365DayViewShowsTheDaysEventsCutToTheDay()
 	{
+		Assert.IsType<ClientPlugins.Timelines.ExchangeCalendar.Wizard.AddExchangeCalendarSourceTimelineViewModel>(
+			fixture.Host.Registry.AddTimelineViewModelFactories[ExchangeCalendarLoaderPluginConstants.TimelineTypeName]());
 		var timeline = fixture.Timeline(ExchangeFixture.Office365);
 
 		Assert.Equal(new[] { "14 09:00-14 10:30 Planning (Room A) [Blue, Work]", "14 22:00-15 00:00 Night shift" },

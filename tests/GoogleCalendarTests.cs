@@ -49,6 +49,8 @@ public class GoogleCalendarTests : IDisposable
 	[Fact]
 	public void DayViewShowsTheChosenCalendarsEventsInTheirGroups()
 	{
+		Assert.IsType<ClientPlugins.Timelines.GoogleCalendar.Wizard.AddGoogleCalendarTimelineViewModel>(
+			host.Registry.AddTimelineViewModelFactories[GoogleCalendarPlugin.TimelineTypeName]());
 		Assert.Equal(new[]
 		{
 			"14 09:00-14 09:15 Standup (Room 1) Work/Work 3366CC",
