@@ -73,7 +73,7 @@ public class CustomTitleTests : IDisposable
 		Assert.Null(Document(host, "calc", "Calculator"));
 
 		WriteRules(LocalRulesFile, "calc\t^(Calc)ulator$");
-		Assert.Equal("Calc | Calc", SocketHostFixture.Eventually(() => Document(host, "calc", "Calculator")));
+		Assert.Equal("Calc | Calc", TestHost.Eventually(() => Document(host, "calc", "Calculator")));
 	}
 
 	[Fact]

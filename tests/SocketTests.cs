@@ -19,18 +19,6 @@ public sealed class SocketHostFixture : IDisposable
 		client.Close();
 	}
 
-	/// <summary>The server takes the message on its own thread: asks again for up to five seconds.</summary>
-	public static T Eventually<T>(Func<T> ask)
-	{
-		var deadline = DateTime.UtcNow.AddSeconds(5);
-		var answer = ask();
-		while (answer == null && DateTime.UtcNow < deadline)
-		{
-			Thread.Sleep(50);
-			answer = ask();
-		}
-		return answer;
-	}
 
 	public ApplicationStatus? Status(string processName, int? processId) =>
 		Host.StatusProviders.Single().GetApplicationStatus(new ActiveProcess { ProcessName = processName, ProcessId = processId }, 0);
@@ -45,7 +33,7 @@ public class SocketTests(SocketHostFixture fixture) : IClassFixture<SocketHostFi
 	{
 		fixture.Send("""{"ProcessName":"chrome","ProcessId":4242,"Url":"https://example.org/docs/page?x=1","Title":"Docs","IsPrivate":false}""");
 
-		var document = SocketHostFixture.Eventually(() => fixture.Host.Ask(TestHost.Window("chrome", "Docs", 4242)));
+		var document = TestHost.Eventually(() => fixture.Host.Ask(TestHost.Window("chrome", "Docs", 4242)));
 
 		Assert.Equal("example.org", document!.DocumentGroupName);
 		Assert.Equal("https://example.org/docs/page?x=1", document.DocumentName);
@@ -57,7 +45,7 @@ public class SocketTests(SocketHostFixture fixture) : IClassFixture<SocketHostFi
 	{
 		fixture.Send("""{"ProcessName":"Chrome","Url":"https://private.example.net/a","IsPrivate":true}""");
 
-		Assert.Equal(ApplicationStatus.Obscured, SocketHostFixture.Eventually(() => fixture.Status("msedge", 77)));
+		Assert.Equal(ApplicationStatus.Obscured, TestHost.Eventually(() => fixture.Status("msedge", 77)));
 		Assert.Equal("private.example.net", fixture.Host.Ask(TestHost.Window("msedge", "x", 77))!.DocumentGroupName);
 	}
 

@@ -26,4 +26,17 @@ public static class TestHost
 
 	public static DocumentInfo? Ask(this PluginHost host, ApplicationInfo window) =>
 		host.DocumentRetreivers.Select(r => r.GetDocument(window)).FirstOrDefault(d => d != null);
+
+	/// <summary>Asks again for up to five seconds, for answers that another thread (a server, a file watcher) brings.</summary>
+	public static T Eventually<T>(Func<T> ask)
+	{
+		var deadline = DateTime.UtcNow.AddSeconds(5);
+		var answer = ask();
+		while (answer == null && DateTime.UtcNow < deadline)
+		{
+			Thread.Sleep(50);
+			answer = ask();
+		}
+		return answer;
+	}
 }

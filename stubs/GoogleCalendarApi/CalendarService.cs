@@ -1,7 +1,7 @@
 // Stand-in for the Google Calendar API client library, which no registry serves here. It answers
 // from a JSON file that stands for the account, named by the CALENDAR_API_DATA environment
 // variable: {"calendars": [{"id", "summary", "description", "colorId", "backgroundColor"}],
-// "colors": {"calendar": {"<id>": {"background", "foreground"}}},
+// "colors": {"calendar": {"<id>": {"background"}}},
 // "events": [{"calendarId", "id", "summary", "location", "description",
 //             "start": {"dateTime"} or {"date": "yyyy-MM-dd"}, "end": ...}]}.
 using Google.Apis.Calendar.v3.Data;
@@ -130,7 +130,6 @@ namespace Google.Apis.Calendar.v3.Data
 	public class ColorDefinition
 	{
 		public string Background { get; set; }
-		public string Foreground { get; set; }
 	}
 
 	public class Events

@@ -23,10 +23,7 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
 		/// <summary>A moment of the shifted day as the calendar's unshifted time.</summary>
 		public static DateTime GetShiftedTime(this DateTime time, TimeSpan dayStartShift) => time - dayStartShift;
 	}
-}
 
-namespace Finkit.ManicTime.Shared.DayStartShifting
-{
 	public static class DateTimeHelper
 	{
 		/// <summary>The calendar date of an unshifted time.</summary>

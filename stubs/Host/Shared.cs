@@ -63,27 +63,23 @@ namespace Finkit.ManicTime.Shared.Helpers
 		}
 	}
 
-	/// <summary>A cache whose entries are forgotten expireAfter after they were set.</summary>
+	/// <summary>
+	/// A cache whose entries are forgotten expireAfter after they were set. The parts give it no
+	/// capacity, so the stand-in keeps no limit.
+	/// </summary>
 	public class LruCache<TKey, TValue>
 	{
 		private readonly ConcurrentDictionary<TKey, (TValue Value, DateTime SetAt)> entries = new();
-		private readonly int? capacity;
 		private readonly TimeSpan? expireAfter;
 
 		public LruCache(int? capacity, TimeSpan? expireAfter)
 		{
-			this.capacity = capacity;
 			this.expireAfter = expireAfter;
 		}
 
 		public TValue this[TKey key]
 		{
-			set
-			{
-				entries[key] = (value, DateTime.UtcNow);
-				if (capacity is { } max && entries.Count > max)
-					entries.TryRemove(entries.MinBy(e => e.Value.SetAt).Key, out _);
-			}
+			set => entries[key] = (value, DateTime.UtcNow);
 		}
 
 		public TValue GetValueOrDefault(TKey key)
@@ -226,8 +222,6 @@ namespace Finkit.ManicTime.Common.Servers.Repositories
 	/// </summary>
 	public class IPE
 	{
-		public string Encrypt(string value) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value));
-
 		public string Decrypt(string value) => System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(value));
 	}
 }
@@ -239,16 +233,10 @@ namespace Finkit.ManicTime.Client.Timelines.Messaging
 		public object Timestamp { get; set; }
 	}
 
-	/// <summary>Saves timelines to the host's store; the stand-in keeps the last saved copy of each.</summary>
+	/// <summary>Saves timelines to the host's store; the stand-in has none and answers the save's timestamp.</summary>
 	public class TimelinesMessageClient
 	{
-		public Dictionary<string, Finkit.ManicTime.Plugins.Timelines.Timeline> Saved { get; } = new();
-
-		public Task<SaveTimelineResult> SaveTimeline(Finkit.ManicTime.Plugins.Timelines.Timeline timeline, CancellationToken cancellationToken)
-		{
-			lock (Saved)
-				Saved[timeline.TimelineKey] = timeline;
-			return Task.FromResult(new SaveTimelineResult { Timestamp = DateTime.UtcNow.Ticks });
-		}
+		public Task<SaveTimelineResult> SaveTimeline(Finkit.ManicTime.Plugins.Timelines.Timeline timeline, CancellationToken cancellationToken) =>
+			Task.FromResult(new SaveTimelineResult { Timestamp = DateTime.UtcNow.Ticks });
 	}
 }

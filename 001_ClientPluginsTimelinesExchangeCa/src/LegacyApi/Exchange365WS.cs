@@ -173,12 +173,6 @@ namespace Exchange365WS
     {
         [XmlElement("Items", typeof(ArrayOfRealItemsType), Namespace = EwsNamespaces.Types)]
         public object Item { get; set; }
-
-        [XmlAttribute]
-        public int TotalItemsInView { get; set; }
-
-        [XmlAttribute]
-        public bool IncludesLastItemInRange { get; set; }
     }
 
     [XmlType(Namespace = EwsNamespaces.Types)]
@@ -193,9 +187,6 @@ namespace Exchange365WS
     {
         [XmlAttribute]
         public string Id { get; set; }
-
-        [XmlAttribute]
-        public string ChangeKey { get; set; }
     }
 
     [XmlInclude(typeof(CalendarItemType))]

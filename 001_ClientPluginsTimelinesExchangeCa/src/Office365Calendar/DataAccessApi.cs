@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using ManicTime.Office365Calendar.Models;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ManicTime.Office365Calendar
@@ -104,11 +103,10 @@ namespace ManicTime.Office365Calendar.Models
         public List<string> Categories { get; set; }
     }
 
+    /// <summary>Graph writes an event's times without an offset, in the time zone the client prefers.</summary>
     public class DateTimeTimeZone
     {
-        [JsonConverter(typeof(UnspecifiedDateTimeConverter))]
         public DateTime DateTime { get; set; }
-        public string TimeZone { get; set; }
     }
 
     public class Location
@@ -119,15 +117,5 @@ namespace ManicTime.Office365Calendar.Models
     public class Office365TimeZone
     {
         public string TimeZone { get; set; }
-    }
-
-    /// <summary>Graph writes an event's times without an offset, in the time zone beside them.</summary>
-    internal class UnspecifiedDateTimeConverter : JsonConverter<DateTime>
-    {
-        public override DateTime ReadJson(JsonReader reader, Type objectType, DateTime existingValue, bool hasExistingValue, JsonSerializer serializer) =>
-            DateTime.SpecifyKind(reader.Value is DateTime time ? time : DateTime.Parse((string)reader.Value!), DateTimeKind.Unspecified);
-
-        public override void WriteJson(JsonWriter writer, DateTime value, JsonSerializer serializer) =>
-            writer.WriteValue(value.ToString("yyyy-MM-ddTHH:mm:ss.fffffff"));
     }
 }
