@@ -218,7 +218,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
         private static void EnumerateSubFolders(List<OutlookCalendarFolder> outlookCalendarFolders, string folderName, object folders, int depth)
         {
-            var subFolders = folders.GetType().InvokeMember("GetEnumerator", BindingFlags.InvokeMethod, null, folders, null);
+            var subFolders = folders.GetType().InvokeMember("GetFirst", BindingFlags.InvokeMethod, null, folders, null);
             while (subFolders != null)
             {
                 try
