@@ -97,6 +97,22 @@ public class ExchangeCalendarTests(ExchangeFixture fixture) : IClassFixture<Exch
 	}
 
 	[Fact]
+	public void DayViewOfTwoTimelinesAtOnceGivesEachItsOwnEvents()
+	{
+		var office365 = fixture.Timeline(ExchangeFixture.Office365);
+		var legacy = fixture.Timeline(ExchangeFixture.Legacy("s3cret"));
+		var done = new TaskCompletionSource<Dictionary<Finkit.ManicTime.Plugins.Timelines.Timeline, Finkit.ManicTime.Client.Views.DayView.DayViewLoadResult>>();
+		fixture.Host.Registry.DayViewLoaders[office365.TypeName].BeginLoad(new() { [office365] = null, [legacy] = null },
+			Day.ToDateTime(TimeOnly.MinValue), Day.AddDays(1).ToDateTime(TimeOnly.MinValue), (results, _) => done.SetResult(results));
+		var loaded = done.Task.WaitAsync(TimeSpan.FromSeconds(100)).Result;
+
+		Assert.Equal(new[] { "14 09:00-14 10:30 Planning (Room A) [Blue, Work]", "14 22:00-15 00:00 Night shift" },
+			ExchangeFixture.Lines(loaded[office365].Activities));
+		Assert.Equal(new[] { "14 08:00-14 09:00 Budget (HQ) [Finance]", "14 23:30-15 00:00 Late call" },
+			ExchangeFixture.Lines(loaded[legacy].Activities));
+	}
+
+	[Fact]
 	public void TimelineWithNeitherTokenNorPasswordIsAnError()
 	{
 		var error = Assert.Throws<Exception>(() => fixture.Host.LoadDay(fixture.Timeline("{}"), Day));
@@ -112,6 +128,8 @@ public class ExchangeCalendarTests(ExchangeFixture fixture) : IClassFixture<Exch
 			ExchangeFixture.Lines(fixture.Host.LoadDay(timeline, Day)));
 		Assert.Equal(new[] { "15 00:00-15 00:30 Late call", "15 00:00-16 00:00 Offsite (all day)" },
 			ExchangeFixture.Lines(fixture.Host.LoadDay(timeline, Day.AddDays(1))));
+		Assert.Equal(new[] { "14 08:00-14 09:00 Budget (HQ) [Finance]", "14 23:30-15 00:00 Late call" },
+			ExchangeFixture.Lines(fixture.Host.Fetch(timeline, Day, Day)));
 	}
 
 	[Fact]

@@ -42,6 +42,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 try
                 {
+                    var results = new Dictionary<Timeline, DayViewLoadResult>();
                     foreach (var timeline in timelinesWithTimestamps.Keys)
                     {
                         Func<Group> newGroup = () => _timelineEntityFactory.Create<Group>(timeline);
@@ -55,10 +56,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                             fromLocalTime, toLocalTime, _calendarService, _ipe.Decrypt,
                             _globalAppSettings.GetSnapshot().GetDayStartShift());
 
-                        onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => new DayViewLoadResult(activities, new Folder[0], null)), null);
-                        return;
+                        results[timeline] = new DayViewLoadResult(activities, new Folder[0], null);
                     }
-                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult) null), null);
+                    onLoadComplete(results, null);
                 }
                 catch (Exception ex)
                 {

@@ -32,7 +32,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 				MaxEntriesReturnedSpecified = true
 			};
 
-			return GetCalendarItems(serviceClient, calendarView);
+			try
+			{
+				return GetCalendarItems(serviceClient, calendarView);
+			}
+			finally
+			{
+				if (serviceClient.State == CommunicationState.Faulted)
+					serviceClient.Abort();
+				else
+					serviceClient.Close();
+			}
 
 		}
 
