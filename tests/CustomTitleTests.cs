@@ -171,6 +171,24 @@ public class CustomTitleTests : IDisposable
 		Assert.Equal("Never.txt", retreiver.GetDocument(other).DocumentName);
 	}
 
+	[Fact]
+	public void DisposeWhileTheRulesFileChangesDoesNotHang()
+	{
+		var window = TestHost.Window("notepad", "x", 1);
+		WriteRules(LocalRulesFile, "notepad\t(.*)");
+		for (var round = 0; round < 20; round++)
+		{
+			var retreiver = new CustomTitleRetreiver(dataDir, Path.GetDirectoryName(LocalRulesFile)!, new JumpListRecentFileRetriever());
+			var stop = new CancellationTokenSource();
+			Task.Run(() => { while (!stop.IsCancellationRequested) retreiver.GetDocument(window); });
+			Task.Run(() => { while (!stop.IsCancellationRequested) try { WriteRules(LocalRulesFile, "notepad\t(.*)"); } catch (IOException) { } });
+			Thread.Sleep(100);
+			var disposed = Task.Run(retreiver.Dispose).Wait(3000);
+			stop.Cancel();
+			Assert.True(disposed);
+		}
+	}
+
 	public void Dispose()
 	{
 		foreach (var host in hosts)
