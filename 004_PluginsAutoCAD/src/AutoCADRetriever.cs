@@ -36,7 +36,7 @@ namespace Plugins.AutoCAD
 				autocadApplication = MarshalEx.GetActiveObject("AutoCAD.Application");
 
 				dynamic activeDocument = ReflectionDynamicWrapperExtension.AsReflectionDynamic(autocadApplication).ActiveDocument;
-				dynamic documentPath = ReflectionDynamicWrapperExtension.AsReflectionDynamic(activeDocument).Path;
+				dynamic documentPath = ReflectionDynamicWrapperExtension.AsReflectionDynamic(activeDocument).FullName;
 
 				////
 				// Check if the active document has a path
