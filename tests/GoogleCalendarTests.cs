@@ -1,4 +1,6 @@
+using System.Reflection;
 using ClientPlugins.Timelines.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Plugins.Activities;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -87,6 +89,21 @@ public class GoogleCalendarTests : IDisposable
 		Assert.Empty(Day(14));
 		Assert.False(Assert.Single(Day(15)).IsActive);
 		Assert.Equal("Dentist", Assert.Single(Day(16)).DisplayName);
+	}
+
+	[Fact]
+	public void EditWizardWhoseCalendarListFailsShowsTheErrorAndDoesNotSave()
+	{
+		Environment.SetEnvironmentVariable("CALENDAR_API_DATA", "missing.json");
+		var wizard = (AddGoogleCalendarTimelineViewModel)host.Registry.AddTimelineViewModelFactories[GoogleCalendarPlugin.TimelineTypeName]();
+		wizard.State = new() { EditedTimeline = timeline };
+		wizard.OnViewLoaded(false);
+		Assert.Contains("missing.json", TestHost.Eventually(() => wizard.Error).Message);
+
+		// next, with no list, is the wizard's error (CanMoveToNextPage runs this on WPF's dispatcher)
+		Assert.False((bool)typeof(AddGoogleCalendarTimelineViewModel).GetMethod("CanMoveToPageInternal", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(wizard, null)!);
+		Assert.IsType<ArgumentException>(wizard.Error);
+		Assert.Empty(wizard.State.UpdatedTimelines);
 	}
 
 	public void Dispose() => host.Dispose();

@@ -125,7 +125,14 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 			Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName)
 				? Translation.Current["Timelines:GoogleCalendar:Plugin:Name"]
 				: State.EditedTimeline.DisplayName;
-			await GetCalendarListAsync();
+			try
+			{
+				await GetCalendarListAsync();
+			}
+			catch (Exception error)
+			{
+				Error = error;
+			}
 		}
 
 		AuthorizeCommand.CanExecute = isNewTimeline;
@@ -135,6 +142,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 	{
 		try
 		{
+			Error = null;
 			IsRefreshing = true;
 			ShowCancelButton = true;
 			cancellationTokenSource = new CancellationTokenSource();
@@ -157,7 +165,8 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 
 		try
 		{
-			await GetCalendarListAsync();
+			if (serviceUserCredential != null)
+				await GetCalendarListAsync();
 		}
 		catch (Exception error2)
 		{
@@ -228,7 +237,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 			: Title);
 		googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(20L);
 		GoogleCalendarListItem[] calendarsToShow =
-			CalendarList.Where((GoogleCalendarListItem a) => a.IsChecked).ToArray();
+			(CalendarList ?? new GoogleCalendarListItem[0]).Where((GoogleCalendarListItem a) => a.IsChecked).ToArray();
 		if (calendarsToShow.Any())
 		{
 			googleCalendarTimeline.CalendarsToShow =
