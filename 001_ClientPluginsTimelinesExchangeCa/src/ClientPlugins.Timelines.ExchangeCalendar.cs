@@ -32,7 +32,7 @@ public static class ExchangeCalendarImporter
         Func<Activity> getNewActivity,
         DateTime from,
         DateTime to,
-        Office365CalendarService office365CalenderService,
+        Office365CalendarService office365CalendarService,
         Func<string, string> decryptPassword,
         TimeSpan dayStartShift)
     {
@@ -49,8 +49,8 @@ public static class ExchangeCalendarImporter
 
         if (timeline.AccessToken != null)
         {
-            var calendarItems = office365CalenderService.GetCalendarItems(from.AddDays(-1), to.AddDays(1), timeline).Result;
-            var timeZoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;
+            var calendarItems = office365CalendarService.GetCalendarItems(from.AddDays(-1), to.AddDays(1), timeline).Result;
+            var timeZoneSetting = office365CalendarService.GetTimezoneSetting(timeline).Result;
 
             return ConvertCalendarItemsToActivities(getNewActivity, getNewGroup, calendarItems, from, to, dayStartShift,
                 timeZoneSetting);

@@ -25,14 +25,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public ExchangeCalendarActivityFetcher(
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
-            _calendarService = office365CalenderService;
-            _ipe = iIpe;
+            _calendarService = office365CalendarService;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 

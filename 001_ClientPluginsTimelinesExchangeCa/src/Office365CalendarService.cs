@@ -13,14 +13,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
 
         private readonly Office365Authentication _authentication;
-        private readonly Office365Credentials _globCredentials;
+        private readonly Office365Credentials _globalCredentials;
         private readonly TimelinesMessageClient _timelinesMessageClient;
         private readonly DataAccessApi _dataAccessApi;
 
 
-        public Office365CalendarService(Office365Credentials globCredentials, Office365Authentication authentication, TimelinesMessageClient timelinesMessageClient, DataAccessApi dataAccessApi)
+        public Office365CalendarService(Office365Credentials globalCredentials, Office365Authentication authentication, TimelinesMessageClient timelinesMessageClient, DataAccessApi dataAccessApi)
         {
-            _globCredentials = globCredentials;
+            _globalCredentials = globalCredentials;
             _authentication = authentication;
             _timelinesMessageClient = timelinesMessageClient;
             _dataAccessApi = dataAccessApi;
@@ -30,25 +30,25 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public async Task<ManicTime.Office365Calendar.Models.CalendarItem[]> GetCalendarItems(DateTime from, DateTime to, ExchangeCalendarTimeline timeline = null)
         {
             await EnsureAccessToken(timeline).ConfigureAwait(continueOnCapturedContext: false);
-            return await _dataAccessApi.GetCalendarItems(_globCredentials.AccessToken, from, to).ConfigureAwait(continueOnCapturedContext: false);
+            return await _dataAccessApi.GetCalendarItems(_globalCredentials.AccessToken, from, to).ConfigureAwait(continueOnCapturedContext: false);
         }
 
 
         public async Task<ManicTime.Office365Calendar.Models.Office365TimeZone> GetTimezoneSetting(ExchangeCalendarTimeline timeline = null)
         {
             await EnsureAccessToken(timeline).ConfigureAwait(continueOnCapturedContext: false);
-            return await _dataAccessApi.GetCalendarTimeZoneSetting(_globCredentials.AccessToken).ConfigureAwait(continueOnCapturedContext: false);
+            return await _dataAccessApi.GetCalendarTimeZoneSetting(_globalCredentials.AccessToken).ConfigureAwait(continueOnCapturedContext: false);
         }
 
 
         private async Task EnsureAccessToken(ExchangeCalendarTimeline timeline)
         {
-            if (_globCredentials.ValidUntilUtc >= DateTimeOffset.UtcNow.AddMinutes(2))
+            if (_globalCredentials.ValidUntilUtc >= DateTimeOffset.UtcNow.AddMinutes(2))
             {
                 return;
             }
 
-            if (_globCredentials.serializedTokenCache == null)
+            if (_globalCredentials.serializedTokenCache == null)
             {
                 await _authentication.AuthenticateAsync().ConfigureAwait(continueOnCapturedContext: false);
             }
@@ -66,10 +66,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         private void SaveCredentialsToTimeline(ExchangeCalendarTimeline timeline)
         {
-            timeline.AccessToken = _globCredentials.AccessToken;
-            timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);
-            timeline.SerializedTokenCache = _globCredentials.serializedTokenCache.Select(x => (int)x).ToArray();
-            timeline.SerializedTokenCacheFormat = _globCredentials.serializedTokenCacheFormat;
+            timeline.AccessToken = _globalCredentials.AccessToken;
+            timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globalCredentials.ValidUntilUtc);
+            timeline.SerializedTokenCache = _globalCredentials.serializedTokenCache.Select(x => (int)x).ToArray();
+            timeline.SerializedTokenCacheFormat = _globalCredentials.serializedTokenCacheFormat;
             var result = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
             timeline.Timestamp = result.Timestamp;
         }

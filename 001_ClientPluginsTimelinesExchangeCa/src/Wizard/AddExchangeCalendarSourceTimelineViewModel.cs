@@ -26,8 +26,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly Office365Authentication auth;
         private readonly Office365Credentials credentials;
         private bool authFinished = false;
-        private readonly Office365CalendarService office365CalenderService;
-        private readonly IPE iIpe;
+        private readonly Office365CalendarService office365CalendarService;
+        private readonly IPE ipe;
         private DelegateCommand testConnectionCommand;
         private readonly GlobalAppSettings globalAppSettings;
         private string updateInterval;
@@ -97,7 +97,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             {
                 // Compares references, so assigning a different exception with the same message
                 // still raises the change.
-                if ((object) this.error == (object) value)
+                if (this.error == value)
                     return;
                 this.error = value;
                 this.OnPropertyChanged("Error");
@@ -109,16 +109,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
             Office365Authentication authentication,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             this.timelineFactory = timelineFactory;
             this.timelineEntityFactory = timelineEntityFactory;
             this.credentials = credentials;
             this.auth = authentication;
-            this.office365CalenderService = office365CalenderService;
-            this.iIpe = iIpe;
+            this.office365CalendarService = office365CalendarService;
+            this.ipe = ipe;
             this.globalAppSettings = globalAppSettings;
             this.Name = Translation.Current["Exchange365"];
             this.Title = Translation.Current["Exchange365"];
@@ -127,7 +127,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             this.UpdateInterval = (15 * 60).ToString();
             this.HelpTopic = WebTopics.HelpAddExchangeTimeline;
             this.IsAuthSuccess = false;
-            this.TestConnectionCommand = new DelegateCommand(new Action(this.Connect))
+            this.TestConnectionCommand = new DelegateCommand(this.Connect)
             {
                 CanExecute = true
             };
@@ -176,8 +176,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 // The test fetches only today's events, because both bounds are today's date at
                 // midnight.
-                await this.office365CalenderService.GetCalendarItems(Clock.Now.Invoke().Date,
-                    Clock.Now.Invoke().Date, null);
+                await this.office365CalendarService.GetCalendarItems(Clock.Now().Date,
+                    Clock.Now().Date, null);
                 // Set only after both the token refresh and the fetch succeed.
                 this.IsAuthSuccess = true;
             }
@@ -211,13 +211,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         /// New timelines get RGB (74, 74, 206); existing timelines keep their stored color.
         /// </summary>
         private int CalculateLastColor() => this.State.EditedTimeline == null
-            ? ColorHelper.RgbValuesToColor((byte) 74, (byte) 74, (byte) 206)
+            ? ColorHelper.RgbValuesToColor(74, 74, 206)
             : ((ExchangeCalendarTimeline) this.State.EditedTimeline).Color;
 
         /// <summary>
         /// This is a single-page wizard, so there is no next page.
         /// </summary>
-        public override WizardModel<TimelineEditorWizardState> GetNextPage() => (WizardModel<TimelineEditorWizardState>) null;
+        public override WizardModel<TimelineEditorWizardState> GetNextPage() => null;
 
         public override bool IsLastPage => true;
     }
