@@ -1,5 +1,8 @@
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
 using System;
@@ -29,13 +32,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 					{
 						try
 						{
-							Func<global::Finkit.ManicTime.Plugins.Groups.Group> createGroup = () => _timelineEntityFactory.Create<global::Finkit.ManicTime.Plugins.Groups.Group>(timeline);
-							Func<Finkit.ManicTime.Plugins.Activities.Activity> createActivity = () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Activities.Activity>(timeline);
+							Func<Group> createGroup = () => _timelineEntityFactory.Create<Group>(timeline);
+							Func<Activity> createActivity = () => _timelineEntityFactory.Create<Activity>(timeline);
 
 							var loadResult = new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey,
 								createGroup, createActivity,
 								((GoogleCalendarTimeline)timeline).CalendarsToShow,
-								fromLocalTime, toLocalTime), folders: new Finkit.ManicTime.Plugins.Folders.Folder[0], /*this timeline does not support ids using timestamps*/timestampOrId: null);
+								fromLocalTime, toLocalTime), folders: new Folder[0], /*this timeline does not support ids using timestamps*/timestampOrId: null);
 
 							onLoadComplete(new Dictionary<Timeline, DayViewLoadResult>{{timeline, loadResult}}, null);
 						}
@@ -45,9 +48,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 						}
 					}
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
-					onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, _ => (DayViewLoadResult)null), ex2);
+					onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, _ => (DayViewLoadResult)null), ex);
 				}
 			});
 		}

@@ -27,8 +27,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 	private UserCredential serviceUserCredential;
 	private CancellationTokenSource cancellationTokenSource;
 
-	private readonly string timelineKey = Guid.NewGuid()
-		.ToString();
+	private readonly string timelineKey = Guid.NewGuid().ToString();
 
 	public DelegateCommand AuthorizeCommand { get; private set; }
 
@@ -168,9 +167,9 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 			if (serviceUserCredential != null)
 				await GetCalendarListAsync();
 		}
-		catch (Exception error2)
+		catch (Exception error)
 		{
-			Error = error2;
+			Error = error;
 		}
 
 		OnPropertyChanged("ConnectionSuccessful");
@@ -195,7 +194,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 			CalendarList = await googleCalendarService.GetCalendarList(googleCalendarTimeline.TimelineKey);
 			if (googleCalendarTimeline.CalendarsToShow != null)
 			{
-				EnumerableHelper.Each(CalendarList, delegate(GoogleCalendarListItem a)
+				CalendarList.Each(a =>
 				{
 					if (googleCalendarTimeline.CalendarsToShow.Contains(a.Id))
 					{
@@ -235,13 +234,13 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 		googleCalendarTimeline.DisplayName = (string.IsNullOrEmpty(Title)
 			? Translation.Current["Timelines:GoogleCalendar:Plugin:Name"]
 			: Title);
-		googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(20L);
+		googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(20);
 		GoogleCalendarListItem[] calendarsToShow =
-			(CalendarList ?? new GoogleCalendarListItem[0]).Where((GoogleCalendarListItem a) => a.IsChecked).ToArray();
+			(CalendarList ?? new GoogleCalendarListItem[0]).Where(a => a.IsChecked).ToArray();
 		if (calendarsToShow.Any())
 		{
 			googleCalendarTimeline.CalendarsToShow =
-				calendarsToShow.Select((GoogleCalendarListItem a) => a.Id).ToArray();
+				calendarsToShow.Select(a => a.Id).ToArray();
 			if (State.EditedTimeline == null)
 			{
 				State.AddTimeline(googleCalendarTimeline);
