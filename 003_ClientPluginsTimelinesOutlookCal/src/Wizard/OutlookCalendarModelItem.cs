@@ -19,18 +19,18 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 OnPropertyChanged(propertyName: nameof(IsChecked));
             }
         }
-        private OutlookCalendarFolder _OutlookCalendarFolder;
+        private OutlookCalendarFolder _outlookCalendarFolder;
         public OutlookCalendarFolder OutlookCalendarFolder
         {
             get
             {
-                return _OutlookCalendarFolder;
+                return _outlookCalendarFolder;
             }
             set
             {
-                if (_OutlookCalendarFolder == value)
+                if (_outlookCalendarFolder == value)
                     return;
-                _OutlookCalendarFolder = value;
+                _outlookCalendarFolder = value;
                 OnPropertyChanged(propertyName: nameof(OutlookCalendarFolder));
             }
         }
