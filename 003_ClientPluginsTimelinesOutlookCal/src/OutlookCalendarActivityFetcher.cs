@@ -5,6 +5,8 @@ using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
@@ -26,7 +28,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         }
 
         public IEnumerable<Activity> Enumerate(
-            Finkit.ManicTime.Plugins.Timelines.Timeline timeline,
+            Timeline timeline,
             int startDate,
             int endDate,
             string query,
@@ -39,7 +41,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 var events = OutlookCalendarImporter.GetEvents(
                     ((OutlookCalendarTimeline)timeline).OutlookCalendars,
                     ((OutlookCalendarTimeline)timeline).UseCategories,
-                    () => timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(timeline),
+                    () => timelineEntityFactory.Create<Group>(timeline),
                     () => timelineEntityFactory.Create<Activity>(timeline),
                     currentDate.AsStartDateTime(dayStartShift),
                     (currentDate + 1).AsStartDateTime(dayStartShift),

@@ -6,6 +6,7 @@ using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
@@ -42,18 +43,17 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     {
                         try
                         {
-                            var timelineLocal = (OutlookCalendarTimeline)timeline;
+                            var outlookTimeline = (OutlookCalendarTimeline)timeline;
 
                             onLoadComplete(
-                                new[] { (Timeline)timeline }.ToDictionary(
+                                new[] { timeline }.ToDictionary(
                                     a => a,
                                     _ => new DayViewLoadResult(
                                         OutlookCalendarImporter.GetEvents(
-                                            timelineLocal.OutlookCalendars,
-                                            timelineLocal.UseCategories,
-                                            () => timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(
-                                                timelineLocal),
-                                            () => timelineEntityFactory.Create<Activity>(timelineLocal),
+                                            outlookTimeline.OutlookCalendars,
+                                            outlookTimeline.UseCategories,
+                                            () => timelineEntityFactory.Create<Group>(outlookTimeline),
+                                            () => timelineEntityFactory.Create<Activity>(outlookTimeline),
                                             fromLocalTime,
                                             toLocalTime,
                                             (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift()),
@@ -65,7 +65,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         {
                             ApplicationLog.WriteError(e);
                             onLoadComplete(
-                                new[] { (Timeline)timeline }.ToDictionary(a => a, _ => (DayViewLoadResult)null),
+                                new[] { timeline }.ToDictionary(a => a, _ => (DayViewLoadResult)null),
                                 e);
                         }
                     }

@@ -73,26 +73,26 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
 
                 var filter = "[Start] <= \"" + to.ToString("G") + "\" AND [End] >= '" + from.ToString("G") + "'";
-                foreach (var outlookCalendarId in outlookCalendars)
+                foreach (var outlookCalendar in outlookCalendars)
                 {
                     object rootCalendarFolder;
 
-                    if (outlookCalendarId.OutlookCalendarId == null)
+                    if (outlookCalendar.OutlookCalendarId == null)
                     {
                         rootCalendarFolder = nameSpace.GetType().InvokeMember("GetDefaultFolder", BindingFlags.InvokeMethod, null, nameSpace, new object[] { 9 });
                     }
                     else
                     {
-                        rootCalendarFolder = nameSpace.GetType().InvokeMember("GetFolderFromId", BindingFlags.InvokeMethod, null, nameSpace, new object[] { outlookCalendarId.OutlookCalendarId });
+                        rootCalendarFolder = nameSpace.GetType().InvokeMember("GetFolderFromId", BindingFlags.InvokeMethod, null, nameSpace, new object[] { outlookCalendar.OutlookCalendarId });
                     }
 
                     var appointmentItems = rootCalendarFolder.GetType().InvokeMember("Items", BindingFlags.GetProperty, null, rootCalendarFolder, null);
 
                     var calendarGroup = getNewGroup();
-                    calendarGroup.DisplayName = outlookCalendarId.Name;
+                    calendarGroup.DisplayName = outlookCalendar.Name;
                     calendarGroup.DisplayKey = calendarGroup.DisplayName;
-                    calendarGroup.SourceId = outlookCalendarId.OutlookCalendarId;
-                    calendarGroup.Color = outlookCalendarId.Color;
+                    calendarGroup.SourceId = outlookCalendar.OutlookCalendarId;
+                    calendarGroup.Color = outlookCalendar.Color;
                     groups.SetDefaultGroup(calendarGroup);
 
                     var groupsDictionary = new Dictionary<String, Group>();
@@ -125,19 +125,17 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             }
                             else
                             {
-                                var itemKey = text;
-
-                                if (!groupsDictionary.ContainsKey(itemKey.ToLower()))
+                                if (!groupsDictionary.ContainsKey(text.ToLower()))
                                 {
                                     var newGroup = getNewGroup();
-                                    newGroup.DisplayName = itemKey;
+                                    newGroup.DisplayName = text;
                                     newGroup.DisplayKey = newGroup.DisplayName;
-                                    newGroup.Color = RandomColorGenerator.GetRandomColor(itemKey);
-                                    newGroup.SourceId = itemKey;
-                                    groupsDictionary.Add(itemKey.ToLower(), newGroup);
+                                    newGroup.Color = RandomColorGenerator.GetRandomColor(text);
+                                    newGroup.SourceId = text;
+                                    groupsDictionary.Add(text.ToLower(), newGroup);
                                 }
 
-                                activity.Group = groupsDictionary[itemKey.ToLower()];
+                                activity.Group = groupsDictionary[text.ToLower()];
                             }
 
                             var tooltipDescription = String.IsNullOrEmpty(location) ? "" : "\nLocation: " + location;
@@ -218,32 +216,32 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
         private static void EnumerateSubFolders(List<OutlookCalendarFolder> outlookCalendarFolders, string folderName, object folders, int depth)
         {
-            var subFolders = folders.GetType().InvokeMember("GetFirst", BindingFlags.InvokeMethod, null, folders, null);
-            while (subFolders != null)
+            var folder = folders.GetType().InvokeMember("GetFirst", BindingFlags.InvokeMethod, null, folders, null);
+            while (folder != null)
             {
                 try
                 {
-                    var folderType = subFolders.GetType().InvokeMember("DefaultItemType", BindingFlags.GetProperty, null, subFolders, new object[] { });
-                    var entryId = subFolders.GetType().InvokeMember("EntryID", BindingFlags.GetProperty, null, subFolders, new object[] { });
-                    var name = subFolders.GetType().InvokeMember("Name", BindingFlags.GetProperty, null, subFolders, new object[] { });
+                    var folderType = folder.GetType().InvokeMember("DefaultItemType", BindingFlags.GetProperty, null, folder, new object[] { });
+                    var entryId = folder.GetType().InvokeMember("EntryID", BindingFlags.GetProperty, null, folder, new object[] { });
+                    var name = folder.GetType().InvokeMember("Name", BindingFlags.GetProperty, null, folder, new object[] { });
 
                     if ((int)folderType == 1)
                     {
                         outlookCalendarFolders.Add(new OutlookCalendarFolder
                         {
-                            Name = string.IsNullOrEmpty(folderName) ? name.ToString() : folderName + " / " + (name == null ? null : name.ToString()),
+                            Name = string.IsNullOrEmpty(folderName) ? name.ToString() : folderName + " / " + name?.ToString(),
                             Id = entryId.ToString(),
                         });
                     }
 
-                    var sub = subFolders.GetType().InvokeMember("Folders", BindingFlags.GetProperty, null, subFolders, new object[] { });
+                    var subFolders = folder.GetType().InvokeMember("Folders", BindingFlags.GetProperty, null, folder, new object[] { });
 
                     if ((int)folderType == 1 || depth <= 1)
                     {
-                        EnumerateSubFolders(outlookCalendarFolders, string.IsNullOrEmpty(folderName) ? name.ToString() : folderName + " / " + (name == null ? null : name.ToString()), sub, depth + 1);
+                        EnumerateSubFolders(outlookCalendarFolders, string.IsNullOrEmpty(folderName) ? name.ToString() : folderName + " / " + name?.ToString(), subFolders, depth + 1);
                     }
 
-                    Marshal.ReleaseComObject(sub);
+                    Marshal.ReleaseComObject(subFolders);
                 }
                 catch (Exception ex)
                 {
@@ -251,8 +249,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
                 finally
                 {
-                    Marshal.ReleaseComObject(subFolders);
-                    subFolders = folders.GetType().InvokeMember("GetNext", BindingFlags.InvokeMethod, null, folders, null);
+                    Marshal.ReleaseComObject(folder);
+                    folder = folders.GetType().InvokeMember("GetNext", BindingFlags.InvokeMethod, null, folders, null);
                 }
             }
         }

@@ -212,7 +212,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                     () => timelineEntityFactory.Create<Activity>(outlookTimeline),
                     Clock.Now().Date,
                     Clock.Now().AddDays(1).Date,
-                    (TimeSpan)globalAppSettings.GetSnapshot(null, false).GetDayStartShift());
+                    (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift());
                 
                 if (State.EditedTimeline == null)
                 {
