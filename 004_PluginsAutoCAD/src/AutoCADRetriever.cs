@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 namespace Plugins.AutoCAD
 {
-	[DocumentRetreiverAttribute(DocumentCacheOption = DocumentCacheOption.PerApplicationHandle)]
+	[DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.PerApplicationHandle)]
 	public class AutoCADRetriever : DocumentRetreiverBase
 	{
 		protected override bool CheckForProcess(ApplicationInfo application)
@@ -46,14 +46,12 @@ namespace Plugins.AutoCAD
 					return null;
 				}
 
-				var document = new DocumentInfo();
+				result = new DocumentInfo();
 
-				document.DocumentType = "AutoCAD";
+				result.DocumentType = "AutoCAD";
 				
-				document.DocumentGroupName = Path.GetFileName(documentPath);
-				document.DocumentName = documentPath;
-
-				result = document;
+				result.DocumentGroupName = Path.GetFileName(documentPath);
+				result.DocumentName = documentPath;
 			}
 			finally
 			{
