@@ -15,12 +15,12 @@ internal static class DocumentFileReader
     {
         br.ReadUInt32(); // uint unknown
         br.ReadInt64(); // long unknown
-        uint totalSize = br.ReadUInt32(); // number of entries
+        uint entryCount = br.ReadUInt32(); // number of entries
 
         // A count above int.MaxValue casts to a negative number and Range throws; the caller logs
         // this and returns no records. ToArray forces every entry to be read now, in order, while
         // the reader is open.
-        return Enumerable.Range(1, (int)totalSize)
+        return Enumerable.Range(1, (int)entryCount)
             .Select(_ =>
             {
                 br.ReadInt64(); // long unknown
@@ -46,12 +46,10 @@ internal static class DocumentFileReader
         var md5 = br.ReadString();
         var sha256 = br.ReadString();
 
-        var pdfFile = new DocumentRecord(
+        return new DocumentRecord(
             path,
             name,
             timestamp, length,
             md5, sha256.Trim());
-
-        return pdfFile;
     }
 }

@@ -35,14 +35,11 @@ internal class DocumentRecord
     /// <inheritdoc cref="lastModifiedTimestamp"/>
     public DateTime LastWriteTimeUtc => this.lastModifiedTimestamp;
 
-    /// <summary>
-    /// Sequence, Title and Comment expose the length, md5 and sha256 fields, in that order.
-    /// </summary>
-    public int Sequence => this.length;
+    public int Length => this.length;
 
-    public string? Title => this.md5;
+    public string? Md5 => this.md5;
 
-    public string? Comment => this.sha256;
+    public string? Sha256 => this.sha256;
 
     /// <summary>
     /// Values are stored as given, without validation. ReadFile passes them straight from the cache

@@ -76,14 +76,12 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
                 return null;
             }
 
-            var documentInfo = new DocumentInfo
+            return new DocumentInfo
             {
                 DocumentGroupName = activeFile.FileName,
                 DocumentName = Path.Combine(activeFile.DirectoryPath, activeFile.FileName),
                 DocumentType = "Document"
             };
-
-            return documentInfo;
         }
         catch (Exception ex)
         {
@@ -167,7 +165,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
         // Keys drop the extension, so "Plan.pdf" is found as "Plan". A name seen in several
         // folders keeps the record with the newest timestamp; without the grouping, ToDictionary
         // would throw on the duplicate key.
-        fileDateLookup[majorPart] = this.ReadCacheFile(cacheFileInfo )
+        fileDateLookup[majorPart] = this.ReadCacheFile(cacheFileInfo)
             .Select(file => new
             {
                 Key = Path.GetFileNameWithoutExtension(file.FileName),
@@ -202,10 +200,9 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
 
     private string GetRevuCacheFilePath(int majorPart)
     {
-        var mds = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         // For example, major version 20 gives LocalApplicationData\Bluebeam20\BfsCache.
-        var revuDir = Path.Combine(mds, $"Bluebeam{majorPart}");
-        var cacheFilePath = Path.Combine(revuDir, "BfsCache");
-        return cacheFilePath;
+        var revuDir = Path.Combine(localAppData, $"Bluebeam{majorPart}");
+        return Path.Combine(revuDir, "BfsCache");
     }
 }
