@@ -13,15 +13,15 @@ public class CustomTitleFileWatcher
 	private FileSystemWatcher fileWatcher;
 	private readonly string path;
 	private readonly string fileName;
-	private readonly string originalPath;
-	private readonly string originalDirectory;
+	private readonly string directory;
+	private readonly string parentDirectory;
 	public CustomTitleFileWatcher(string path)
 	{
 		OperationLock = new object();
 		this.path = path;
 		fileName = Path.GetFileName(path);
-		originalPath = Path.GetDirectoryName(path);
-		originalDirectory = Path.GetDirectoryName(originalPath);
+		directory = Path.GetDirectoryName(path);
+		parentDirectory = Path.GetDirectoryName(directory);
 	}
 	public void Start()
 	{
@@ -30,14 +30,14 @@ public class CustomTitleFileWatcher
 			try
 			{
 				Stop();
-				folderWatcher = new FileSystemWatcher(originalDirectory, fileName);
+				folderWatcher = new FileSystemWatcher(parentDirectory, fileName);
 				folderWatcher.Changed += folderWatcher_Changed;
 				folderWatcher.Created += folderWatcher_Changed;
 				folderWatcher.Deleted += folderWatcher_Changed;
 				folderWatcher.Renamed += folderWatcher_Changed;
 				folderWatcher.EnableRaisingEvents = true;
 				folderWatcher.IncludeSubdirectories = true;
-				fileWatcher = new FileSystemWatcher(originalDirectory);
+				fileWatcher = new FileSystemWatcher(parentDirectory);
 				fileWatcher.Renamed += fileWatcher_Renamed;
 				fileWatcher.EnableRaisingEvents = true;
 				fileWatcher.IncludeSubdirectories = true;
@@ -83,7 +83,7 @@ public class CustomTitleFileWatcher
 	}
 	private void fileWatcher_Renamed(object sender, RenamedEventArgs e)
 	{
-		if ((string.Compare(e.OldFullPath, originalPath, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, fileName))) || (string.Compare(e.FullPath, originalPath, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, fileName))) || string.Compare(e.OldFullPath, path, StringComparison.OrdinalIgnoreCase) == 0)
+		if ((string.Compare(e.OldFullPath, directory, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, fileName))) || (string.Compare(e.FullPath, directory, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, fileName))) || string.Compare(e.OldFullPath, path, StringComparison.OrdinalIgnoreCase) == 0)
 		{
 			OnChanged();
 		}

@@ -23,12 +23,12 @@ public class CustomTitlePlugin : IDisposable {
         this.customTitleRetreiver = customTitleRetreiver;
         var snapshot = appSettings.GetSnapshot();
 
-        var titleFilePath = Path.Combine(snapshot.DataDir(), Resources.Y);
-        Changed(titleFilePath, customTitleRetreiver.GetLocalRulesFilePath());
+        var oldRulesFilePath = Path.Combine(snapshot.DataDir(), Resources.Y);
+        MoveOldRulesFile(oldRulesFilePath, customTitleRetreiver.GetLocalRulesFilePath());
 
         AppSettingsChanged(snapshot);
 
-        migrateCPFile(this.customTitleRetreiver.GetLocalRulesFilePath());
+        createLocalRulesFile(this.customTitleRetreiver.GetLocalRulesFilePath());
 
         subscription = appSettings.SafeSubscribe(AppSettingsChanged);
     }
@@ -38,7 +38,7 @@ public class CustomTitlePlugin : IDisposable {
         jumpListRecentFileRetriever.SetIsEnabled(enabled.GetValueOrDefault());
     }
 
-    private void Changed(string old, string new_) {
+    private void MoveOldRulesFile(string old, string new_) {
         try {
             if (!File.Exists(old)) {
                 return;
@@ -61,12 +61,12 @@ public class CustomTitlePlugin : IDisposable {
         }
     }
 
-    private void migrateCPFile(string cpFile) {
+    private void createLocalRulesFile(string rulesFile) {
         try {
-            if (!File.Exists(cpFile)) {
-                createParentDir(cpFile);
-                File.WriteAllText(cpFile, Resources.ku);
-                ApplicationLog.WriteInfo(Resources.J, cpFile);
+            if (!File.Exists(rulesFile)) {
+                createParentDir(rulesFile);
+                File.WriteAllText(rulesFile, Resources.ku);
+                ApplicationLog.WriteInfo(Resources.J, rulesFile);
             }
         }
         catch (Exception ex) {
