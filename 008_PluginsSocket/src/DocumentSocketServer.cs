@@ -21,19 +21,15 @@ namespace Plugins.Socket
 
 		public DocumentSocketServer()
 		{
-			int? idCapacity = null;
-			TimeSpan? expireAfter = TimeSpan.FromMinutes(30);
-			DocumentCacheById = new LruCache<int?, BrowserMessage>(idCapacity, expireAfter);
+			DocumentCacheById = new LruCache<int?, BrowserMessage>(null, TimeSpan.FromMinutes(30));
 			var timer = new System.Timers.Timer() { AutoReset = true, Interval = 1000 * 30 };
 			timer.Elapsed += OnHandleTimer;
 			timer.Start();
-			idCapacity = null;
-			expireAfter = TimeSpan.FromMinutes(30);
-			DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(idCapacity, expireAfter);
+			DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(null, TimeSpan.FromMinutes(30));
 			StartServer();
 		}
 
-		public static ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo GetDocument(string processName, int? processId)
+		public static DocumentInfo GetDocument(string processName, int? processId)
 		{
 			BrowserMessage message = FindInDictionary(processName, processId);
 			if (message == null)
@@ -41,7 +37,7 @@ namespace Plugins.Socket
 			return ConvertToManicTime(message);
 		}
 
-		private static ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo ConvertToManicTime(BrowserMessage message)
+		private static DocumentInfo ConvertToManicTime(BrowserMessage message)
 		{
 			if (message.DocumentType == null)
 			{
@@ -54,17 +50,16 @@ namespace Plugins.Socket
 				return null;
 			string documentGroup = message.DocumentGroup ?? GetDocumentGroup(documentName, documentType);
 
-			var documentInfo = new DocumentInfo
+			return new DocumentInfo
 			{
 				DocumentGroupName = documentGroup,
 				DocumentName = documentName,
 				DocumentType = documentType,
 				Title = message.Title
 			};
-			return documentInfo;
 		}
 
-		private static ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo? ConvertBrowserUrl(BrowserMessage message)
+		private static DocumentInfo? ConvertBrowserUrl(BrowserMessage message)
 		{
 			message.Document = message.Url;
 			message.DocumentType = "DocumentType.Browser";
@@ -117,13 +112,13 @@ namespace Plugins.Socket
 
 		private static BrowserMessage? FindInDictionary(string processName, int? processId)
 		{
-			BrowserMessage documentCache = DocumentCacheById.GetValueOrDefault(processId);
-			if (documentCache == null)
+			BrowserMessage message = DocumentCacheById.GetValueOrDefault(processId);
+			if (message == null)
 			{
-				documentCache = DocumentCacheByProcessName.GetValueOrDefault(_mapProcessNames.GetValueOrDefault(processName.ToLower())?.ToLower() ?? processName.ToLower());
+				message = DocumentCacheByProcessName.GetValueOrDefault(_mapProcessNames.GetValueOrDefault(processName.ToLower())?.ToLower() ?? processName.ToLower());
 			}
 
-			return documentCache;
+			return message;
 		}
 
 		private void OnHandleTimer(object? sender, ElapsedEventArgs e)
@@ -138,7 +133,7 @@ namespace Plugins.Socket
 				_server.Stop();
 			}
 			_server = new WebSocketServer(_initialPort);
-            _server.Log.Output = (_, __) => { Finkit.ManicTime.Shared.Logging.ApplicationLog.WriteDebug(new Exception(_.ToString())); };
+            _server.Log.Output = (logData, _) => { ApplicationLog.WriteDebug(new Exception(logData.ToString())); };
 			_server.AddWebSocketService<DocumentExtension>("/DocumentExtension");
 			_server.Start();
 		}
