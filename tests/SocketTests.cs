@@ -15,8 +15,8 @@ public sealed class SocketHostFixture : IDisposable
 	/// <summary>
 	/// Sends, on a new connection each time, until the check sees the message, and gives what it
 	/// saw: websocket-sharp drops a connection whose first message comes before the server has
-	/// opened it, on a runtime that has no Delegate.BeginInvoke. The connections stay open until the
-	/// end, as the extension's does, since a close waits for the server's answer.
+	/// opened it, as it then calls Delegate.BeginInvoke, which .NET doesn't support. The connections
+	/// stay open until the end, as the extension's does, since a close waits for the server's answer.
 	/// </summary>
 	public T Send<T>(string json, Func<T> check) => TestHost.Eventually(() =>
 	{
